@@ -1,0 +1,9 @@
+namespace CompactFrameworkTransportManager
+{
+    class WirelessDNSName
+    {
+        public string name;
+        public string address;
+        public string status;
+    }
+}
