@@ -123,7 +123,7 @@ namespace CompactFrameworkTransportManager
 				// This runs in the constructor, before Form1_Load creates the queues. SendMessage
 				// therefore finds a null queue and only logs, so the field computer gets no
 				// registration notice from this startup path.
-				SendMessage(fieldComputer, MessageDefines.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 			}
 
 			// Load polling
@@ -775,7 +775,7 @@ namespace CompactFrameworkTransportManager
 					Log.MessageLine("VPN Login: " + GlobalInfo.VPNLogin + "VPN Pass: ********");
 					this.myClient.StoreConfigXML();
 					Log.MessageLine("Sending Message: WM_REGISTER_COMPLETE_TM_FCA");
-					SendMessage(fieldComputer, MessageDefines.WM_REGISTER_COMPLETE_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_REGISTER_COMPLETE_TM_FCA, "");
 				}
 				else
 				{
@@ -789,14 +789,14 @@ namespace CompactFrameworkTransportManager
                     Log.MessageLine(registrationID);
 					this.myClient.StoreConfigXML();
 					Log.MessageLine("Sending Message: WM_REGISTER_FAILED_TM_FCA");
-					SendMessage(fieldComputer, MessageDefines.WM_REGISTER_FAILED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_REGISTER_FAILED_TM_FCA, "");
 				}
 			}
 			else
 			{	
 				addToTextBox("Registration, could not reach server.");
 				Log.MessageLine("Sending Message: WM_REGISTER_FAILED_TM_FCA");
-				SendMessage(fieldComputer, MessageDefines.WM_REGISTER_FAILED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_REGISTER_FAILED_TM_FCA, "");
 			}
 			
 			// This reload runs after every outcome, so the in-memory configuration matches what
@@ -812,7 +812,7 @@ namespace CompactFrameworkTransportManager
 			{
 				addToTextBox("Message to Field Computer: have registration info...");
 				Log.MessageLine("Sending Message: WM_MACHINE_IS_REGISTERED_TM_FCA");
-				SendMessage(fieldComputer, MessageDefines.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 			}
 			else
 			{
@@ -847,13 +847,13 @@ namespace CompactFrameworkTransportManager
 				{
 					addToTextBox("VPN connected");
 					Log.MessageLine("Sending Message: WM_VPN_CONNECTED_TM_FCA");
-					SendMessage(fieldComputer, MessageDefines.WM_VPN_CONNECTED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_VPN_CONNECTED_TM_FCA, "");
 				}
 				else
 				{
 					addToTextBox("VPN failed to connect");
 					Log.MessageLine("Sending Message: WM_VPN_FAIL_TO_CONNECT_TM_FCA");
-					SendMessage(fieldComputer, MessageDefines.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
 				}
 			}
 			else if(!ethernetFree)
@@ -865,7 +865,7 @@ namespace CompactFrameworkTransportManager
 			{
 				addToTextBox("VPN is already connected");
 				Log.MessageLine("Sending Message: WM_VPN_CONNECTED_TM_FCA");
-				SendMessage(fieldComputer, MessageDefines.WM_VPN_CONNECTED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_VPN_CONNECTED_TM_FCA, "");
 			}
 			Log.MessageLine("Exit btnConnect_Click()");
 		}
@@ -878,14 +878,14 @@ namespace CompactFrameworkTransportManager
 				Thread.Sleep( 500 );
 				addToTextBox("VPN disconnected");
 				Log.MessageLine("Sending Message: WM_VPN_DISCONNECTED_TM_FCA");
-				SendMessage(fieldComputer, MessageDefines.WM_VPN_DISCONNECTED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_VPN_DISCONNECTED_TM_FCA, "");
 			}
 			else
 			{
 				addToTextBox("VPN is already disconnected");
 				// WM_VPN_DISCONNECTED_TM_FCA is sent in both branches, so the field computer
 				// always gets a disconnected status after this call.
-				SendMessage(fieldComputer, MessageDefines.WM_VPN_DISCONNECTED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_VPN_DISCONNECTED_TM_FCA, "");
 			}
 		}
 
@@ -983,7 +983,7 @@ namespace CompactFrameworkTransportManager
 						}
 						else
 						{
-							SendMessage(fieldComputer, MessageDefines.WM_UPLOAD_FAILED_TM_FCA, "");
+							SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 						}
 
                         this.myClient.StoreConfigXML();
@@ -1000,7 +1000,7 @@ namespace CompactFrameworkTransportManager
 					catch (Exception ex)
 					{
 						Log.MessageLine("Error: " + ex.Message);
-						SendMessage(fieldComputer, MessageDefines.WM_UPLOAD_FAILED_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 					}
 				}
 				else
@@ -1015,7 +1015,7 @@ namespace CompactFrameworkTransportManager
 			else
 			{
 				Log.MessageLine("Uploading...Failed\r\nVPN is not connected");
-				SendMessage(fieldComputer, MessageDefines.WM_UPLOAD_FAILED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 			
 			}
 		}
@@ -1031,7 +1031,7 @@ namespace CompactFrameworkTransportManager
 					if( this.myClient.Download() == false )
 					{
 						Log.MessageLine("Downloading...Failed");
-						SendMessage(fieldComputer, MessageDefines.WM_DOWNLOAD_FAILED_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 						
 						return;
 					}
@@ -1039,7 +1039,7 @@ namespace CompactFrameworkTransportManager
 				catch (Exception ex)
 				{
 					Log.MessageLine("Downloading...Failed\r\nError: " + ex.Message);
-					SendMessage(fieldComputer, MessageDefines.WM_DOWNLOAD_FAILED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 					
 					return;
 				}
@@ -1106,7 +1106,7 @@ namespace CompactFrameworkTransportManager
 					// The package manager and the field computer are told about new files only
 					// after MoveInbox, and only when at least one file arrived.
 					SendMessage("PackageManager", 56834, String.Empty);
-					SendMessage(fieldComputer, MessageDefines.WM_RECEIVE_INBOX_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
 					
 					Log.MessageLine("Downloading...Done");
 				}
@@ -1118,7 +1118,7 @@ namespace CompactFrameworkTransportManager
 			else
 			{
 				Log.MessageLine("Downloading...Failed\r\nVPN is not connected");
-				SendMessage(fieldComputer, MessageDefines.WM_DOWNLOAD_FAILED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 			}
 		}
 
@@ -1126,7 +1126,7 @@ namespace CompactFrameworkTransportManager
 		{
 			Log.MessageLine("Enter btnSendMsg_Click()");
 			Log.MessageLine("Sending Message: WM_RECEIVE_INBOX_TM_FCA");
-			SendMessage(fieldComputer, MessageDefines.WM_RECEIVE_INBOX_TM_FCA, "");
+			SendMessage(fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
 			Log.MessageLine("Exit btnSendMsg_Click()");
 		}
 
@@ -1135,7 +1135,7 @@ namespace CompactFrameworkTransportManager
 			Log.MessageLine("Enter btnMSGFCA_Click()");
 			
 			Log.MessageLine("Sending Message: WM_TRANSFER_COMPLETE_TM_FCA");
-			SendMessage(fieldComputer, MessageDefines.WM_TRANSFER_COMPLETE_TM_FCA, "");
+			SendMessage(fieldComputer, GlobalInfo.WM_TRANSFER_COMPLETE_TM_FCA, "");
 			
 			Log.MessageLine("ExitbtnMSGFCA_Click()");
 		}
@@ -1147,7 +1147,7 @@ namespace CompactFrameworkTransportManager
 
 		private void btnIsRegistered_Click(object sender, System.EventArgs e)
 		{
-			SendMessage(fieldComputer, MessageDefines.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+			SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 		}
 
 		private void btnClose_Click(object sender, System.EventArgs e)
@@ -1293,19 +1293,19 @@ namespace CompactFrameworkTransportManager
 		private void button2_Click(object sender, EventArgs e)
 		{
 			Log.MessageLine("Sending Message: WM_VPN_FAIL_TO_CONNECT_TM_FCA");
-			SendMessage(fieldComputer, MessageDefines.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
+			SendMessage(fieldComputer, GlobalInfo.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
 		}
 
 		private void button3_Click(object sender, EventArgs e)
 		{
 			Log.MessageLine("Sending Message: WM_UPLOAD_FAILED_TM_FCA");
-			SendMessage(fieldComputer, MessageDefines.WM_UPLOAD_FAILED_TM_FCA, "");
+			SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 		}
 
 		private void button4_Click(object sender, EventArgs e)
 		{
 			Log.MessageLine("Sending Message: WM_DOWNLOAD_FAILED_TM_FCA");
-			SendMessage(fieldComputer, MessageDefines.WM_DOWNLOAD_FAILED_TM_FCA, "");
+			SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 		}
 
 		private delegate void SetAutoCallback();

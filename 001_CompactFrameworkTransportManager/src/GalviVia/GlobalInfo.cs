@@ -24,6 +24,7 @@ namespace GalviVia
         public const int FILE_SIZE_LIMIT = 20000000;
         public static string[] PlatformDir = new string[] { "D:\\Viper\\Bin", "\\Storage Card\\ePro", "\\hard disk\\miniz", "c:\\temp" };
         public static string[] MailboxRoot = new string[] { "D:\\Viper", "\\Storage Card\\ePro\\File Transfer", "\\hard disk", "c:\\temp" };
+        public static string[] DataDirectory = new string[] { "D:\\Viper", "\\Storage Card\\ePro", "\\hard disk", "C:\\ePro\\WorkOrders" };
         public static string[] PlatformProcess = new string[] { "zulu.exe", "eProCE.exe", "miniz.exe", "miniz.exe" };
         public static string[] PlatformThumbDrive = new string[] { "D:\\", "hard disk", "usb hard disk", "none" };
         public static string xmlFilePath = "";

@@ -224,7 +224,7 @@ namespace CompactFrameworkPackageManager
                     //Process the message
                 ProcessIncomingMessage(receivedMessage);
                 break;
-               case ReadWriteResult.BufferOverFlow:
+               case ReadWriteResult.BufferOverflow:
                    if (debugMode)
                    {
                        MessageBox.Show("btnProcessQueueMsg ReadWriteResult = Queue Buffer Failed:");
