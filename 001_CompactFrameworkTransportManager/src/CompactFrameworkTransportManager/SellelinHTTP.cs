@@ -264,7 +264,7 @@ namespace CompactFrameworkTransportManager
 				aFileName = localInbox + @"\" + aFileName;
 				// The trailing separator keeps a sibling folder such as "Inbox2" from matching the
 				// "Inbox" prefix. Names like "..\x" resolve outside the root and are refused.
-				string aRoot = Path.GetFullPath(localInbox + @"\");
+				string aRoot = Path.GetFullPath(localInbox) + @"\";
 				if (!Path.GetFullPath(aFileName).StartsWith(aRoot, StringComparison.OrdinalIgnoreCase))
 				{
 					throw new Exception("Bad file name at GetFile");

@@ -1,0 +1,118 @@
+using System.IO;
+using System.Xml;
+using GalviVia;
+using Xunit;
+
+public class ServerJobTests : TmTest
+{
+	[Fact]
+	public void ConnectDialsOnlyWhenTheServerIsOutOfReach()
+	{
+		Register();
+		Click("btnConnect");
+		Assert.Contains("VPN is already connected", Display);
+		Click("btnDisconnect");
+		Assert.Contains("VPN disconnected", Display);
+
+		Device.StopServer();
+		Click("btnConnect");
+		Assert.Contains("Connection Status: 0\r\nVPN connected", Display);
+		Click("btnDisconnect");
+		Assert.Contains("VPN is already disconnected", Display);
+	}
+
+	[Fact]
+	public void RegisterStoresTheServersIdsAndClearsThemWhenItIsOutOfReach()
+	{
+		string deviceId = Register();
+		string[] registration = File.ReadAllLines(Path.Combine(Path.Combine(Device.ServerData, deviceId), "registration.txt"));
+		XmlDocument settings = Xml("D:/Viper/Wireless/settings.xml");
+		Assert.Equal(registration[0], settings.SelectSingleNode("/settings/registration-id").InnerText);
+		Assert.Equal(registration[1], settings.SelectSingleNode("/settings/vpn-code").InnerText);
+		Assert.Equal(deviceId, settings.SelectSingleNode("/settings/device-id").InnerText);
+
+		Device.StopServer();
+		Click("btnRegister");
+		Assert.Contains("Registration, could not reach server.", Display);
+		Assert.Null(GlobalInfo.settings.DeviceID);
+		Assert.Null(Xml("D:/Viper/Wireless/settings.xml").SelectSingleNode("/settings/device-id"));
+	}
+
+	[Fact]
+	public void LocalOutboxListsItsFiles()
+	{
+		string outbox = Empty("D:/Viper/MailBox/Outbox");
+		Click("btnCheckLocalOutbox");
+		Assert.Contains("No content in outbox", Display);
+		File.WriteAllText(Path.Combine(outbox, "field1.zip"), "as applied");
+		Click("btnCheckLocalOutbox");
+		Assert.Contains("Checking for files in Outbox...\r\nfield1.zip\r\n", Display);
+	}
+
+	[Fact]
+	public void ServerOutboxListsTheDownloadFolder()
+	{
+		string inbox = Device.ServerFolder(Register(), "INBOX");
+		Click("btnCheckServerOutbox");
+		Assert.Contains("No files on server", Display);
+		File.WriteAllText(Path.Combine(inbox, "map.shp"), "shape");
+		Click("btnCheckServerOutbox");
+		Assert.Contains("Checking for files on server...\r\nmap.shp\r\n", Display);
+
+		Device.StopServer();
+		Click("btnCheckServerOutbox");
+		Assert.Contains("VPN is not connected", Display);
+	}
+
+	[Fact]
+	public void UploadSendsTheOutboxAndRecordsIt()
+	{
+		string uploads = Device.ServerFolder(Register(), "OUTBOX");
+		string outbox = Empty("D:/Viper/MailBox/Outbox");
+		File.WriteAllText(Path.Combine(outbox, "applied.zip"), "as applied");
+		File.WriteAllText(Path.Combine(outbox, "notes.txt"), "notes");
+		File.WriteAllText(Path.Combine(outbox, "status.log"), "status");
+		using (FileStream big = File.Create(Path.Combine(outbox, "big.zip")))
+			big.SetLength(20000001);
+
+		Click("btnUpload");
+
+		Assert.Equal("as applied", File.ReadAllText(Path.Combine(uploads, "applied.zip")));
+		Assert.Equal("notes", File.ReadAllText(Path.Combine(uploads, "notes.txt")));
+		Assert.True(File.Exists(Path.Combine(uploads, "status.log")));
+		Assert.False(File.Exists(Path.Combine(uploads, "big.zip")));
+		Assert.Empty(Directory.GetFiles(outbox));
+		XmlDocument history = Xml("D:/Viper/Wireless/fileTransferHistory.xml");
+		Assert.Equal("As-Applied", history.SelectSingleNode("//file[name='applied.zip']/fileType").InnerText);
+		Assert.Equal("Unknown", history.SelectSingleNode("//file[name='notes.txt']/fileType").InnerText);
+		Assert.Equal("Exceeds Size Limit", history.SelectSingleNode("//file[name='FAILED: big.zip']/fileType").InnerText);
+		Assert.Null(history.SelectSingleNode("//file[name='status.log']"));
+	}
+
+	[Fact]
+	public void DownloadFetchesTheServerInboxAndTellsPackageManager()
+	{
+		string serverInbox = Device.ServerFolder(Register(), "INBOX");
+		string inbox = Empty("D:/Viper/MailBox/Inbox");
+		foreach (string name in new string[] { "map.shp", "package.zip", "features.ini", "other.dat", "noextension" })
+			File.WriteAllText(Path.Combine(serverInbox, name), name);
+
+		using (Peer packageManager = new Peer(true, "TmFcToPmQueue"))
+		{
+			Click("btnDownload");
+			Assert.Equal(56834u, packageManager.Receive().MessageNumber);
+		}
+
+		Assert.Empty(Directory.GetFiles(serverInbox));
+		Assert.Equal("map.shp", File.ReadAllText(Path.Combine(inbox, "map.shp")));
+		Assert.True(File.Exists(Path.Combine(inbox, "package.zip")));
+		Assert.True(File.Exists(Path.Combine(inbox, "features.ini")));
+		Assert.True(File.Exists(Path.Combine(inbox, "other.dat")));
+		Assert.False(File.Exists(Path.Combine(inbox, "noextension")));
+		XmlDocument history = Xml("D:/Viper/Wireless/fileTransferHistory.xml");
+		Assert.Equal("Prescription Map", history.SelectSingleNode("//file[name='map.shp']/fileType").InnerText);
+		Assert.Equal("Package File", history.SelectSingleNode("//file[name='package.zip']/fileType").InnerText);
+		Assert.Equal("Unknown", history.SelectSingleNode("//file[name='other.dat']/fileType").InnerText);
+		Assert.Null(history.SelectSingleNode("//file[name='features.ini']"));
+	}
+}
