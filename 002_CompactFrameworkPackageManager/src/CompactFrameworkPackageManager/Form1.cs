@@ -46,8 +46,8 @@ namespace CompactFrameworkPackageManager
 
 
         /// <summary>
-        /// One inbox package as read from its manifest. Only VRA jobs get their directories, output
-        /// name and size filled in; INSTALL jobs leave them null or zero.
+        /// One inbox package as read from its manifest. VRA jobs get their directories, output name
+        /// and size filled in; INSTALL jobs get the package and the package folder only.
         /// </summary>
         public class packagejob
         {
@@ -616,6 +616,8 @@ namespace CompactFrameworkPackageManager
                         break;
                     case "INSTALL":
                         thejob.jobtype = SFJobType.INSTALL;
+                        thejob.inputfilename = sFilename;
+                        thejob.destdir = GlobalInfo.MailboxRoot[GlobalInfo.GetPlatformID()] + "\\package";
                         break;
 
                     default:
