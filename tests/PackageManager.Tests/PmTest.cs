@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using CompactFrameworkPackageManager;
 using Xunit;
 
@@ -11,7 +12,7 @@ public abstract class PmTest : IDisposable
 
 	protected PmTest()
 	{
-		Device.At("");
+		Directory.SetCurrentDirectory(Device.Folder);
 		pm = new Form1();
 		pm.Show();
 	}
