@@ -17,9 +17,7 @@ public class PackageTests : PmTest
 	/// </summary>
 	private static string Package(string name, string manifest, string file)
 	{
-		foreach (string old in Directory.GetFiles(Inbox))
-			File.Delete(old);
-		string package = Path.Combine(Inbox, name);
+		string package = Path.Combine(Device.Empty("D:/Viper/MailBox/Inbox"), name);
 		using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create))
 		{
 			if (manifest != null)

@@ -43,6 +43,17 @@ internal static class Device
 		return Path.Combine(Folder, devicePath);
 	}
 
+	/// <summary>
+	/// Empties a folder of the device, such as "D:/Viper/MailBox/Outbox", and returns its path.
+	/// </summary>
+	public static string Empty(string devicePath)
+	{
+		string folder = At(devicePath);
+		foreach (string file in Directory.GetFiles(folder))
+			File.Delete(file);
+		return folder;
+	}
+
 	public static void Prepare()
 	{
 		Process prepare = Process.Start(new ProcessStartInfo("bash", string.Format("\"{0}/stubs/device/prepare.sh\" \"{1}\" {2}", Top, Folder, Port)) { UseShellExecute = false });

@@ -44,7 +44,7 @@ public class MessageTests : TmTest
 	public void TransferNowUploadsThenDownloadsInOrder()
 	{
 		string deviceId = Register();
-		File.WriteAllText(Path.Combine(Empty("D:/Viper/MailBox/Outbox"), "applied.zip"), "as applied");
+		File.WriteAllText(Path.Combine(Device.Empty("D:/Viper/MailBox/Outbox"), "applied.zip"), "as applied");
 		File.WriteAllText(Path.Combine(Device.ServerFolder(deviceId, "INBOX"), "map.shp"), "shape");
 		using (Peer fieldComputer = new Peer(true, "TmPmToFcQueue"))
 		{

@@ -41,7 +41,7 @@ public class ServerJobTests : TmTest
 	[Fact]
 	public void LocalOutboxListsItsFiles()
 	{
-		string outbox = Empty("D:/Viper/MailBox/Outbox");
+		string outbox = Device.Empty("D:/Viper/MailBox/Outbox");
 		Click("btnCheckLocalOutbox");
 		Assert.Contains("No content in outbox", Display);
 		File.WriteAllText(Path.Combine(outbox, "field1.zip"), "as applied");
@@ -68,7 +68,7 @@ public class ServerJobTests : TmTest
 	public void UploadSendsTheOutboxAndRecordsIt()
 	{
 		string uploads = Device.ServerFolder(Register(), "OUTBOX");
-		string outbox = Empty("D:/Viper/MailBox/Outbox");
+		string outbox = Device.Empty("D:/Viper/MailBox/Outbox");
 		File.WriteAllText(Path.Combine(outbox, "applied.zip"), "as applied");
 		File.WriteAllText(Path.Combine(outbox, "notes.txt"), "notes");
 		File.WriteAllText(Path.Combine(outbox, "status.log"), "status");
@@ -93,7 +93,7 @@ public class ServerJobTests : TmTest
 	public void DownloadFetchesTheServerInboxAndTellsPackageManager()
 	{
 		string serverInbox = Device.ServerFolder(Register(), "INBOX");
-		string inbox = Empty("D:/Viper/MailBox/Inbox");
+		string inbox = Device.Empty("D:/Viper/MailBox/Inbox");
 		foreach (string name in new string[] { "map.shp", "package.zip", "features.ini", "other.dat", "noextension" })
 			File.WriteAllText(Path.Combine(serverInbox, name), name);
 

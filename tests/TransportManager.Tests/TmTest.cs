@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Xml;
 using CompactFrameworkTransportManager;
 using GalviVia;
@@ -41,17 +40,6 @@ public abstract class TmTest : IDisposable
 		Click("btnRegister");
 		Assert.NotNull(GlobalInfo.settings.DeviceID);
 		return GlobalInfo.settings.DeviceID;
-	}
-
-	/// <summary>
-	/// Empties a folder of the device, such as "D:/Viper/MailBox/Outbox", and returns its path.
-	/// </summary>
-	protected static string Empty(string devicePath)
-	{
-		string folder = Device.At(devicePath);
-		foreach (string file in Directory.GetFiles(folder))
-			File.Delete(file);
-		return folder;
 	}
 
 	protected static XmlDocument Xml(string devicePath)
