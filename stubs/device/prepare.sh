@@ -14,6 +14,9 @@ stub() { echo "$top/stubs/$1/bin/Debug/net48/$2"; }
 
 mkdir -p "$device" /WINDOWS
 cd "$device"
+# Programs started together prepare one folder one after the other; the lock ends with this script.
+exec 9> .prepare.lock
+flock 9
 mkdir -p D:/Viper/MailBox/Inbox D:/Viper/MailBox/Outbox D:/Viper/Wireless D:/Viper/RxMaps D:/Viper/package \
 	"D:/Viper/Bin/File Transfer/temp" "D:/Viper/Bin/File Transfer/Wireless"
 
