@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -56,6 +57,16 @@ public class PackageTests : PmTest
 		string rxMaps = Device.At("D:/Viper/RxMaps");
 		Assert.Equal("field7", Unpacks(package, GlobalInfo.WM_STATUS_VRAPACKAGEREADY_PM_FCA, rxMaps));
 		Assert.Equal("field7.shp", File.ReadAllText(Path.Combine(rxMaps, "field7.shp")));
+
+		// A package that can't be unpacked stays in the inbox, and the field computer is not told.
+		package = Package("field8.zip", "PackageType=VRA\r\nOutputName=field8\r\n", "field8.shp");
+		Directory.CreateDirectory(Path.Combine(rxMaps, "field8.shp"));
+		using (Peer fieldComputer = new Peer(true, "TmPmToFcQueue"))
+		{
+			Sends(GlobalInfo.WM_RECEIVE_INBOX_TM_PM, "", "Unzip Failed:");
+			Assert.Null(fieldComputer.Receive(1000));
+		}
+		Assert.True(File.Exists(package));
 	}
 
 	[Fact]
@@ -106,5 +117,18 @@ public class PackageTests : PmTest
 		KeyValueFile saved = new KeyValueFile(file);
 		Assert.Equal("fallback", saved.GetString("Missing", null));
 		Assert.Equal("7", saved.GetString("Bad", null));
+
+		// A file that could not be read is not written back when the object is collected.
+		string before = File.ReadAllText(file);
+		using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+			LoadAndDrop(file);
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		Assert.Equal(before, File.ReadAllText(file));
+	}
+
+	private static void LoadAndDrop(string file)
+	{
+		new KeyValueFile(file).GetString("Size", "0");
 	}
 }

@@ -464,6 +464,8 @@ namespace CompactFrameworkPackageManager
 
             LoggingFacilities.Log.MessageLine(sOptions);
                                                          
+            String redirectFile = null;
+            Process myProcess = null;
             try
             {
                 LoggingFacilities.Log.MessageLine("Package Utility Command Line: {0}", sFCALoc + @"\File Transfer\Wireless\PackageUtility.exe" + sOptions);
@@ -471,11 +473,11 @@ namespace CompactFrameworkPackageManager
                 string stdout_file = @"\stdout.txt";
                 // Sends the child's stdout to a file for the duration of the run; the returned
                 // value is used later to restore the previous target.
-                String redirectFile = GlobalInfo.RedirectStandardOutputInvk( stdout_file);
+                redirectFile = GlobalInfo.RedirectStandardOutputInvk( stdout_file);
                 ProcessStartInfo startInfo = new ProcessStartInfo(sFCALoc + @"\File Transfer\Wireless\PackageUtility.exe", sOptions);
                 startInfo.UseShellExecute = false;
                 
-                Process myProcess = Process.Start(startInfo);
+                myProcess = Process.Start(startInfo);
                 GlobalInfo.ShowWindowInvk(myProcess.MainWindowHandle, GlobalInfo.SW_HIDE);
                 // Waits up to 200000 ms, which is 200 s. The UI thread, and so all queue handling,
                 // is blocked for that time.
@@ -518,8 +520,15 @@ namespace CompactFrameworkPackageManager
             {
                 addDsiplayText("Zip Utility Exception: See Log");
                 LoggingFacilities.Log.LogException("run_packagecodec(string sOptions)", exzip);
+                if (redirectFile != null)
+                    GlobalInfo.RedirectStandardOutputInvk(redirectFile);
                 LoggingFacilities.Log.MessageLine("Exit run_packagecodec(string sOptions)");
                 return PCDResp.Error;
+            }
+            finally
+            {
+                if (myProcess != null)
+                    myProcess.Close();
             }
         }
 
@@ -651,20 +660,21 @@ namespace CompactFrameworkPackageManager
         {
             LoggingFacilities.Log.MessageLine("Entered DeployPayload(packagejob newJob)");
            
-            // Both branches ignore what UnzipPayload returns, so the ready message goes out even
-            // when the extraction failed.
+            // The ready message goes out only when the extraction worked.
             switch (newJob.jobtype)
             {
                 case SFJobType.INSTALL:
                     addDsiplayText("Running Install Job");
-                    UnzipPayload(newJob);
+                    if (!UnzipPayload(newJob))
+                        break;
                     LoggingFacilities.Log.MessageLine("Sending Message: WM_STATUS_INSTALLPACKAGEREADY_PM_FCA");
                     SendMessage(fieldComputer, (uint)PMMsgType.WM_STATUS_INSTALLPACKAGEREADY_PM_FCA, "");
                     break;
 
                 case SFJobType.VRA:
                     addDsiplayText("New VRA Job Downloaded");
-                    UnzipPayload(newJob);
+                    if (!UnzipPayload(newJob))
+                        break;
                     LoggingFacilities.Log.MessageLine("Sending Message: WM_STATUS_VRAPACKAGEREADY_PM_FCA. Shape File Name: {0}", newJob.outputname);
                     SendMessage(fieldComputer, (uint)PMMsgType.WM_STATUS_VRAPACKAGEREADY_PM_FCA, newJob.outputname);
                     break;

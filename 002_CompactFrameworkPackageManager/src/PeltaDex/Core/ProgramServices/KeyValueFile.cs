@@ -42,7 +42,7 @@ namespace PeltaDex.Core.ProgramServices
 
         /// <summary>
         /// Returns true only if at least one pair was read. An open or read error is swallowed and
-        /// also gives false.
+        /// also gives false, and then the finalizer does not write the file back.
         /// </summary>
         public bool Load(string filename)
         {
@@ -99,6 +99,7 @@ namespace PeltaDex.Core.ProgramServices
             }
             catch
             {
+                this.filename = null;
             }
             finally
             {
@@ -132,6 +133,7 @@ namespace PeltaDex.Core.ProgramServices
 
                         wrt.WriteLine(key + "=" + value);
                     }
+                    returnBool = true;
                 }
             }
             catch
@@ -145,7 +147,7 @@ namespace PeltaDex.Core.ProgramServices
                 }
             }
 
-            // Always returns false, even when the write worked.
+            // False when there is no file name or the write failed.
             return returnBool;
         }
 
