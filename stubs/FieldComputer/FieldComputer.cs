@@ -26,7 +26,7 @@ namespace FieldComputer
 					if (incoming.Receive(message, 1000) == ReadWriteResult.Success)
 					{
 						message.DeSerialize();
-						Console.WriteLine("Received 0x{0:X4} ({0}): {1}", message.MessageNumber, message.Message.TrimEnd('\0'));
+						Console.WriteLine("Received 0x{0:X4} ({0}): {1}", message.MessageNumber, message.Message);
 					}
 				}
 			}

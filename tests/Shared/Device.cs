@@ -149,7 +149,6 @@ internal sealed class Peer : IDisposable
 			if (queue.Receive(message, 0) != ReadWriteResult.Success)
 				return false;
 			message.DeSerialize();
-			message.Message = message.Message.TrimEnd('\0');
 			received = message;
 			return true;
 		}, timeoutMs);

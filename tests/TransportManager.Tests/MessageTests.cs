@@ -18,7 +18,8 @@ public class MessageTests : TmTest
 	[Fact]
 	public void TestMessageIsShownAndTheTestButtonSendsOne()
 	{
-		FieldComputerSends(0xAAAA, "hello", "Received Message 43690: hello");
+		FieldComputerSends(0xAAAA, "hello", "Received Message 43690: hello\r\n");
+		FieldComputerSends(0xAAAA, new string('x', 1100), "Received Message 43690: " + new string('x', 1020) + "\r\n");
 		using (Peer fieldComputer = new Peer(true, "TmPmToFcQueue"))
 		{
 			Click("btnMsgsToOthers");
@@ -29,6 +30,7 @@ public class MessageTests : TmTest
 	[Fact]
 	public void ConnectDoesNotDialWhileTheEthernetIsInUse()
 	{
+		Register();
 		Device.StopServer();
 		FieldComputerSends(44289, "", "Ethernet in use");
 		Click("btnConnect");

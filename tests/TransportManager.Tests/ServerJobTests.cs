@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using GalviVia;
 using Xunit;
@@ -62,6 +64,12 @@ public class ServerJobTests : TmTest
 		Device.StopServer();
 		Click("btnCheckServerOutbox");
 		Assert.Contains("VPN is not connected", Display);
+
+		// A restarted server no longer knows the session: the failed listing is no empty one.
+		Device.StartServer();
+		Click("button1");
+		Click("btnCheckServerOutbox");
+		Assert.DoesNotContain("No files on server", Display);
 	}
 
 	[Fact]
@@ -74,19 +82,33 @@ public class ServerJobTests : TmTest
 		File.WriteAllText(Path.Combine(outbox, "status.log"), "status");
 		using (FileStream big = File.Create(Path.Combine(outbox, "big.zip")))
 			big.SetLength(20000001);
+		File.WriteAllText(Path.Combine(outbox, "rejected.zip"), "refused by the server");
+		Directory.CreateDirectory(Path.Combine(uploads, "rejected.zip"));
+		// A file that the field computer writes while the upload runs is kept for the next one.
+		string late = Path.Combine(outbox, "late.zip");
+		ManualResetEvent written = new ManualResetEvent(false);
+		FileSystemWatcher watcher = new FileSystemWatcher(uploads, "applied.zip");
+		watcher.Created += delegate { File.WriteAllText(late, "late"); written.Set(); };
+		watcher.EnableRaisingEvents = true;
 
+		Stopwatch upload = Stopwatch.StartNew();
 		Click("btnUpload");
+		// The refused file is closed at once, so its removal does not wait for it to be released.
+		Assert.True(upload.ElapsedMilliseconds < 8000);
+		Assert.True(written.WaitOne(5000));
+		watcher.Dispose();
 
 		Assert.Equal("as applied", File.ReadAllText(Path.Combine(uploads, "applied.zip")));
 		Assert.Equal("notes", File.ReadAllText(Path.Combine(uploads, "notes.txt")));
 		Assert.True(File.Exists(Path.Combine(uploads, "status.log")));
 		Assert.False(File.Exists(Path.Combine(uploads, "big.zip")));
-		Assert.Empty(Directory.GetFiles(outbox));
+		Assert.Equal(new string[] { late }, Directory.GetFiles(outbox));
 		XmlDocument history = Xml("D:/Viper/Wireless/fileTransferHistory.xml");
 		Assert.Equal("As-Applied", history.SelectSingleNode("//file[name='applied.zip']/fileType").InnerText);
 		Assert.Equal("Unknown", history.SelectSingleNode("//file[name='notes.txt']/fileType").InnerText);
 		Assert.Equal("Exceeds Size Limit", history.SelectSingleNode("//file[name='FAILED: big.zip']/fileType").InnerText);
 		Assert.Null(history.SelectSingleNode("//file[name='status.log']"));
+		Assert.Equal("System Upload Timeout", history.SelectSingleNode("//file[name='FAILED: rejected.zip']/fileType").InnerText);
 	}
 
 	[Fact]
@@ -114,5 +136,15 @@ public class ServerJobTests : TmTest
 		Assert.Equal("Package File", history.SelectSingleNode("//file[name='package.zip']/fileType").InnerText);
 		Assert.Equal("Unknown", history.SelectSingleNode("//file[name='other.dat']/fileType").InnerText);
 		Assert.Null(history.SelectSingleNode("//file[name='features.ini']"));
+
+		// A file that can't be written into the inbox stays on the server.
+		File.WriteAllText(Path.Combine(serverInbox, "map.shp"), "new shape");
+		using (Peer fieldComputer = new Peer(true, "TmPmToFcQueue"))
+		using (File.Open(Path.Combine(inbox, "map.shp"), FileMode.Open, FileAccess.Read, FileShare.None))
+		{
+			Click("btnDownload");
+			Assert.Equal(GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, fieldComputer.Receive().MessageNumber);
+		}
+		Assert.Equal("new shape", File.ReadAllText(Path.Combine(serverInbox, "map.shp")));
 	}
 }

@@ -85,6 +85,7 @@ namespace CompactFrameworkTransportManager
             catch (Exception e)
             {
                 LoggingFacilities.Log.MessageLine("ERROR: " + e.ToString());
+                ret = 1;
             }
 
             return ret;
@@ -154,10 +155,11 @@ namespace CompactFrameworkTransportManager
                 return false;
             }
 
+            string oldStdOut = null;
             try
             {
                 string stdOutFilename = "\\stdout.txt";
-                string oldStdOut = GlobalInfo.RedirectStandardOutputInvk(stdOutFilename);
+                oldStdOut = GlobalInfo.RedirectStandardOutputInvk(stdOutFilename);
 
                 ProcessStartInfo p0 = new ProcessStartInfo();
                 p0.FileName = exeFilename;
@@ -177,6 +179,7 @@ namespace CompactFrameworkTransportManager
                 {
                     System.Threading.Thread.Sleep(250);
                 }
+                p1.Close();
 
                 if (null != oldStdOut)
                 {
@@ -212,7 +215,7 @@ namespace CompactFrameworkTransportManager
                                     break;
                             }
                         }
-                        int num = Convert.ToInt32(numLine);
+                        int num = numLine.Length == 0 ? 0 : Convert.ToInt32(numLine);
 
                         if (num != 11000)
                         {
@@ -229,6 +232,10 @@ namespace CompactFrameworkTransportManager
             catch (Exception e)
             {
                 LoggingFacilities.Log.MessageLine("Error in IsConnected(): " + e.Message);
+                if (null != oldStdOut)
+                {
+                    GlobalInfo.RedirectStandardOutputInvk(oldStdOut);
+                }
                 return false;
             }
         }

@@ -118,12 +118,8 @@ namespace CompactFrameworkTransportManager
 			}
 			else
 			{
+				// The registration notice is sent from Form1_Load, once the queues exist.
 				isRegistered = true;
-				Log.MessageLine("Message Sent: WM_MACHINE_IS_REGISTERED_TM_FCA");
-				// This runs in the constructor, before Form1_Load creates the queues. SendMessage
-				// therefore finds a null queue and only logs, so the field computer gets no
-				// registration notice from this startup path.
-				SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 			}
 
 			// Load polling
@@ -413,6 +409,11 @@ namespace CompactFrameworkTransportManager
 		private void Form1_Load(object sender, EventArgs e)
 		{
 			CreateQueues();
+			if (isRegistered)
+			{
+				Log.MessageLine("Message Sent: WM_MACHINE_IS_REGISTERED_TM_FCA");
+				SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+			}
 		}
 		
 		private void Form1_Closing(object sender, CancelEventArgs e)
@@ -975,9 +976,10 @@ namespace CompactFrameworkTransportManager
 				{
 					try
 					{
-						// WM_UPLOAD_FAILED_TM_FCA is sent when Upload returns false, but execution
-						// still continues to store the configuration and clear the outbox below.
-						if( this.myClient.Upload() == true )
+						// WM_UPLOAD_FAILED_TM_FCA is sent when Upload returns false; the configuration
+						// is still stored, but the outbox is cleared only after a full upload.
+						bool uploaded = this.myClient.Upload();
+						if( uploaded == true )
 						{
 							SendMessage(fieldComputer, 55822, "");
 						}
@@ -988,7 +990,7 @@ namespace CompactFrameworkTransportManager
 
                         this.myClient.StoreConfigXML();
 
-						if(!debugMode)
+						if(!debugMode && uploaded)
 						{
 							// In debug mode the outbox is kept after upload, so the same files are
 							// sent again on the next transfer.

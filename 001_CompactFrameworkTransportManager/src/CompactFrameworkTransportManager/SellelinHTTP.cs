@@ -136,6 +136,7 @@ namespace CompactFrameworkTransportManager
 			catch(Exception e)
 			{
                 LoggingFacilities.Log.MessageLine("Error: at GetDirectory - " + e.Message);
+				throw e;
 			} 
 			finally 
 			{
@@ -179,6 +180,8 @@ namespace CompactFrameworkTransportManager
 			aWebRequest.Timeout = 10 * 60 * 1000; //Ten Minutes
             aWebRequest.KeepAlive = false;
 			Stream aStreamWriter = null;
+			System.Net.WebResponse aWebResponse = null;
+			Stream aResponseStream = null;
 			byte[] buffer;
 			int	bytesRead;
 			long limit;
@@ -200,21 +203,23 @@ namespace CompactFrameworkTransportManager
 					aStreamWriter.Write(buffer, 0, bytesRead);
 					limit -= bytesRead;
 				}
+				aStreamWriter.Close();
+			    // The server's reply is read only after the request stream is closed, which
+			    // completes the POST.
+			    aWebResponse = aWebRequest.GetResponse();
+			    aResponseStream = aWebResponse.GetResponseStream();
+				LoggingFacilities.Log.MessageLine("STATUS: File Uploaded.");
 			} 
 			catch (Exception e)
 			{
                 LoggingFacilities.Log.MessageLine("Error: sending file " + aFileName);
                 LoggingFacilities.Log.MessageLine("Error: " + e.Message);
                 inStream.Close();
+				throw e;
 			} 
 			finally
 			{
-				aStreamWriter.Close();
-			    // The server's reply is read only after the request stream is closed, which
-			    // completes the POST.
-			    System.Net.WebResponse aWebResponse = aWebRequest.GetResponse();
-			    Stream aResponseStream = aWebResponse.GetResponseStream();
-				LoggingFacilities.Log.MessageLine("STATUS: File Uploaded.");
+				if (aStreamWriter != null) { aStreamWriter.Close(); }
                 if (inStream != null) { inStream.Close(); }
 				if (aResponseStream != null) { aResponseStream.Close(); }
 				if (aWebResponse != null) { aWebResponse.Close(); }
@@ -285,8 +290,10 @@ namespace CompactFrameworkTransportManager
 			}
 			catch (Exception e)
 			{
-                // Errors are logged and not rethrown.
+                // Errors are logged and rethrown, and a partly written file is removed.
                 LoggingFacilities.Log.MessageLine("Error: at GetFile - " + e.Message);
+				if (outStream != null) { outStream.Close(); File.Delete(aFileName); }
+				throw e;
 			}
 			finally
 			{

@@ -144,34 +144,39 @@ namespace CompactFrameworkTransportManager {
 			}
 
 			int idx = -1;
-			while (reader.Read())
+			try
 			{
-				XmlNodeType nType = reader.NodeType;
-				if(nType == XmlNodeType.Element)
-				{	if(reader.Name == "file"){
-						idx++;
-						fileList[idx] = new TransferedFile();
-					}
-					if(reader.Name == "name"){
-						fileList[idx].fileName = ReadNodeValue(reader, reader.Name);
-					}
-					else if(reader.Name == "date"){
-						fileList[idx].date = ReadNodeValue(reader, reader.Name);
-					}
-					else if(reader.Name == "fileSize"){
-						fileList[idx].fileSize = ReadNodeValue(reader, reader.Name);
-					}
-					else if(reader.Name == "fileType"){
-						fileList[idx].fileType = ReadNodeValue(reader, reader.Name);
-					}
-					else if(reader.Name == "transferDirection"){
-						fileList[idx].transferDirection = ReadNodeValue(reader, reader.Name);
+				while (reader.Read())
+				{
+					XmlNodeType nType = reader.NodeType;
+					if(nType == XmlNodeType.Element)
+					{	if(reader.Name == "file"){
+							idx++;
+							fileList[idx] = new TransferedFile();
+						}
+						if(reader.Name == "name"){
+							fileList[idx].fileName = ReadNodeValue(reader, reader.Name);
+						}
+						else if(reader.Name == "date"){
+							fileList[idx].date = ReadNodeValue(reader, reader.Name);
+						}
+						else if(reader.Name == "fileSize"){
+							fileList[idx].fileSize = ReadNodeValue(reader, reader.Name);
+						}
+						else if(reader.Name == "fileType"){
+							fileList[idx].fileType = ReadNodeValue(reader, reader.Name);
+						}
+						else if(reader.Name == "transferDirection"){
+							fileList[idx].transferDirection = ReadNodeValue(reader, reader.Name);
+						}
 					}
 				}
 			}
-
-			reader.Close();
-			reader = null;
+			finally
+			{
+				reader.Close();
+				reader = null;
+			}
 		}
 
 		/// <summary>

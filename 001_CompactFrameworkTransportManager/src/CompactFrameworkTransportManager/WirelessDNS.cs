@@ -114,35 +114,41 @@ namespace CompactFrameworkTransportManager
 
             int siteIndex = -1;
             // Loop through all tags in file
-            while (reader.Read())
-            {// For CF only.
-                XmlNodeType nType = reader.NodeType;
-                if (nType == XmlNodeType.Element)
-                {
-                    if (reader.Name == "site")
+            try
+            {
+                while (reader.Read())
+                {// For CF only.
+                    XmlNodeType nType = reader.NodeType;
+                    if (nType == XmlNodeType.Element)
                     {
-                        siteIndex = siteIndex + 1;
-                        siteList[siteIndex] = new WirelessDNSName();
+                        if (reader.Name == "site")
+                        {
+                            siteIndex = siteIndex + 1;
+                            siteList[siteIndex] = new WirelessDNSName();
+                        }
+                        if (reader.Name == "name")
+                        {
+                            siteList[siteIndex].name = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "address")
+                        {
+                            siteList[siteIndex].address = ReadNodeValue(reader, reader.Name);
+                        }
+                        else if (reader.Name == "status")
+                        {
+                            siteList[siteIndex].status = ReadNodeValue(reader, reader.Name);
+                        }
                     }
-                    if (reader.Name == "name")
-                    {
-                        siteList[siteIndex].name = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "address")
-                    {
-                        siteList[siteIndex].address = ReadNodeValue(reader, reader.Name);
-                    }
-                    else if (reader.Name == "status")
-                    {
-                        siteList[siteIndex].status = ReadNodeValue(reader, reader.Name);
-                    }
+                    // For CF only.
                 }
-                // For CF only.
             }
-            //  For CF only.
-            // Close reader even in case of exceptions.
-            reader.Close();
-            reader = null;
+            finally
+            {
+                //  For CF only.
+                // Close reader even in case of exceptions.
+                reader.Close();
+                reader = null;
+            }
             //  For CF only
         }
 

@@ -112,6 +112,7 @@ namespace GalviVia
             if (File.Exists(slotFile))
             {
                 StreamReader theReader = new StreamReader(slotFile);
+                theReader.Close();
             }
             return null;
         }
@@ -140,7 +141,7 @@ namespace GalviVia
                     return null;
                 }
 
-                Byte[] newPathBuf = System.Text.Encoding.Unicode.GetBytes(newStdOut);
+                Byte[] newPathBuf = System.Text.Encoding.Unicode.GetBytes(newStdOut + "\0");
 
                 // Set stdout path
                 success = GlobalInfo.SetStdioPathW(
@@ -150,7 +151,7 @@ namespace GalviVia
                 // Only interpret oldStdOut
                 if (1 == success)
                 {
-                    return System.Text.Encoding.Unicode.GetString(pathBuf, 0, pathBuf.Length);
+                    return System.Text.Encoding.Unicode.GetString(pathBuf, 0, pathBuf.Length).TrimEnd('\0');
                 }
                 else
                 {

@@ -120,8 +120,8 @@ namespace LoggingFacilities {
 						File.Copy(logFilePath+logFileName,newPath+logFileName,true);
 					if(deleteExistingLogFile == true)
 						File.Delete(logFilePath+logFileName);
+					FileStream logStream = new FileStream(newPath+logFileName,FileMode.Append,FileAccess.Write,FileShare.Write);
 					logFilePath = newPath;
-					FileStream logStream = new FileStream(logFilePath+logFileName,FileMode.Append,FileAccess.Write,FileShare.Write);
 					logFile = new StreamWriter(logStream);
 					logFile.AutoFlush = true;
 				} catch
@@ -234,7 +234,7 @@ namespace LoggingFacilities {
 		}
 
 		public  static void WriteLogHeader()
-		{	DateTime time = DateTime.Now;			
+		{	DateTime time = DateTime.UtcNow;			
 			// The RFC1123 "R" pattern has no milliseconds, so "fff" is spliced in before " GMT".
 			string timeStamp = time.ToString("R").Replace(" GMT","." + time.ToString("fff") + " GMT");
 			

@@ -24,14 +24,14 @@ namespace MessageQueueCustomMessage
 
                 byte[] messageBuffer = new byte[1024];
                 Buffer.BlockCopy(numBytes, 0, messageBuffer, 0, 4);
-                Buffer.BlockCopy(msgBytes, 0, messageBuffer, 4, msgBytes.Length);
+                Buffer.BlockCopy(msgBytes, 0, messageBuffer, 4, Math.Min(msgBytes.Length, 1020));
 
                 return messageBuffer;
             }
             set
             {
                 MessageNumber = BitConverter.ToUInt32(value, 0);
-                Message = UTF8Encoding.ASCII.GetString(value, 4, 1020);
+                Message = UTF8Encoding.ASCII.GetString(value, 4, 1020).TrimEnd('\0');
                 base.MessageBytes = value;
             }
         }
@@ -39,7 +39,7 @@ namespace MessageQueueCustomMessage
         public void DeSerialize()
         {
             MessageNumber = BitConverter.ToUInt32(base.MessageBytes, 0);
-            Message = Message = UTF8Encoding.ASCII.GetString(base.MessageBytes, 4, 1020);
+            Message = Message = UTF8Encoding.ASCII.GetString(base.MessageBytes, 4, 1020).TrimEnd('\0');
         }
 
         public void Serialize()
@@ -49,7 +49,7 @@ namespace MessageQueueCustomMessage
 
             byte[] messageBuffer = new byte[1024];
             Buffer.BlockCopy(numBytes, 0, messageBuffer, 0, 4);
-            Buffer.BlockCopy(msgBytes, 0, messageBuffer, 4, msgBytes.Length);
+            Buffer.BlockCopy(msgBytes, 0, messageBuffer, 4, Math.Min(msgBytes.Length, 1020));
 
             base.MessageBytes = messageBuffer;
         }
