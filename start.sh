@@ -24,8 +24,8 @@ windowed() {
 	if [ -n "${DISPLAY:-}" ]; then exec mono "$@"; else exec xvfb-run -a mono "$@"; fi
 }
 case "$program" in
-	TransportManager) windowed "$top/001_CompactFrameworkTransportManager/bin/Debug/net48/TransportManager.exe" ;;
-	PackageManager) windowed "$top/002_CompactFrameworkPackageManager/bin/Debug/net48/PackageManager.exe" ;;
+	TransportManager) windowed "$top/CompactFrameworkTransportManager/bin/Debug/net48/TransportManager.exe" ;;
+	PackageManager) windowed "$top/CompactFrameworkPackageManager/bin/Debug/net48/PackageManager.exe" ;;
 	SellelinServer) exec mono "$top/stubs/SellelinServer/bin/Debug/net48/SellelinServer.exe" 127.0.0.1 "$port" "$run/server" ;;
 	FieldComputer) exec mono D:/Viper/Bin/zulu.exe "$@" ;;
 	*) echo "unknown program: $program" >&2; exit 2 ;;
