@@ -152,13 +152,13 @@ namespace CompactFrameworkPackageManager
             bool createdNew;
 
             //create the incoming message queue
-            _incomingMessageQueue = new P2PMessageQueue(true, "TmFcToPmQueue", 1024, 10, out createdNew);
+            _incomingMessageQueue = new P2PMessageQueue(true, GlobalInfo.PM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out createdNew);
             // The handler fires on the queue's own thread, not on the UI thread.
             _incomingMessageQueue.DataOnQueueChanged += new EventHandler(IncomingMessageQueue_DataOnQueueChanged);
 
             //Create outgoing queues
-            _pmToTransportManagerQue = new P2PMessageQueue(false, "PmFcToTmQueue", 1024, 10, out createdNew);
-            _pmToFieldComputerQue = new P2PMessageQueue(false, "TmPmToFcQueue", 1024, 10, out createdNew);
+            _pmToTransportManagerQue = new P2PMessageQueue(false, GlobalInfo.TM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out createdNew);
+            _pmToFieldComputerQue = new P2PMessageQueue(false, GlobalInfo.FC_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out createdNew);
          }
 
         /// <summary>

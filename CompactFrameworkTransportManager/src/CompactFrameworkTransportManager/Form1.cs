@@ -445,14 +445,14 @@ namespace CompactFrameworkTransportManager
 			// This is the only queue this process reads. The two queues created after it are
 			// write-only and are used by SendMessage. Each queue holds up to 10 messages of up to
 			// 1024 bytes.
-			_incomingMessageQueue = new P2PMessageQueue(true, "PmFcToTmQueue", 1024, 10, out esit);
+			_incomingMessageQueue = new P2PMessageQueue(true, GlobalInfo.TM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out esit);
 			_incomingMessageQueue.DataOnQueueChanged += new EventHandler(IncomingMessageQueue_DataOnQueueChanged);
 
 			//create outgoing queue for createing a P2P session with FieldComputer
-			_tmToFieldComputerQue = new P2PMessageQueue(false, "TmPmToFcQueue", 1024, 10, out esit);
+			_tmToFieldComputerQue = new P2PMessageQueue(false, GlobalInfo.FC_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out esit);
 
 			//create outgoing queue for createing a P2P session with PackageManager
-			_tmToPackageManagerQue = new P2PMessageQueue(false, "TmFcToPmQueue", 1024, 10, out esit);
+			_tmToPackageManagerQue = new P2PMessageQueue(false, GlobalInfo.PM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out esit);
 		}
 
 		private void IncomingMessageQueue_DataOnQueueChanged(object sender, EventArgs e)
@@ -564,7 +564,7 @@ namespace CompactFrameworkTransportManager
 					break;
 				}
 
-                case 44289:
+                case GlobalInfo.WM_ETHERNET_USED_FCA_TM:
 				{
 					text = String.Format( @"Message from Field Computer Console {0}: Ethernet in use", incomingMessage.MessageNumber );
 					addToTextBox(text);
@@ -572,7 +572,7 @@ namespace CompactFrameworkTransportManager
 					break;
 				}
 
-                case 44288:
+                case GlobalInfo.WM_ETHERNET_FREE_FCA_TM:
 				{
 					text = String.Format( @"Message from Field Computer Console {0}: Ethernet free", incomingMessage.MessageNumber );
 					addToTextBox(text);
@@ -584,7 +584,7 @@ namespace CompactFrameworkTransportManager
                 // between steps, so no other queue message is processed until it finishes. The
                 // order here is upload first and then download, which is the reverse of the timer
                 // poll.
-                case 44297:    
+                case GlobalInfo.WM_TRANSFER_NOW_FCA_TM:
 				{
 					text = String.Format( "Message from Field Computer Console {0}: Transfer Files Now", incomingMessage.MessageNumber );
 					addToTextBox(text);
@@ -629,7 +629,7 @@ namespace CompactFrameworkTransportManager
 					break;
 				}
 				
-                case 44298:
+                case GlobalInfo.WM_REGISTER_NOW_FCA_TM:
 				{
 					text = String.Format( "Message from Field Computer Console {0}: Register Field Computer Now", incomingMessage.MessageNumber );
 					addToTextBox(text);
@@ -649,7 +649,7 @@ namespace CompactFrameworkTransportManager
 					break;
 				}
 
-                case 44300:
+                case GlobalInfo.WM_REG_STATUS_FCA_TM:
 				{
 					text = String.Format( "Message from Field Computer Console {0}: Registration Status Request", incomingMessage.MessageNumber );
 					addToTextBox(text);
@@ -657,7 +657,7 @@ namespace CompactFrameworkTransportManager
 					break;
 				}
 
-                case 44800:
+                case GlobalInfo.WM_STATUS_SHUTDOWN_FCA_ALL:
 					addToTextBox("Message Rcvd: WM_STATUS_SHUTDOWN_FCA_ALL");
 				
 					// The poll is stopped first so no new transfer can start. If a transfer is
@@ -833,8 +833,8 @@ namespace CompactFrameworkTransportManager
 			SendMessage(fieldComputer, 0xAAAA, "");
 
 			// The VPN is not opened while the field computer reports the Ethernet link in use
-			// (message 44289). It stays blocked until message 44288 sets ethernetFree back to
-			// true.
+			// (WM_ETHERNET_USED_FCA_TM). It stays blocked until WM_ETHERNET_FREE_FCA_TM sets
+			// ethernetFree back to true.
 			if(!this.myVPNConnection.IsConnected() && ethernetFree)
 			{
 				rtrnVal = this.myVPNConnection.Connect( out _RasConnection );
@@ -981,7 +981,7 @@ namespace CompactFrameworkTransportManager
 						bool uploaded = this.myClient.Upload();
 						if( uploaded == true )
 						{
-							SendMessage(fieldComputer, 55822, "");
+							SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_COMPLETED_TM_FCA, "");
 						}
 						else
 						{
@@ -1008,9 +1008,9 @@ namespace CompactFrameworkTransportManager
 				else
 				{
 					Log.MessageLine("No files to upload");
-					// An empty outbox is reported with the same message number as a successful
-					// upload, 55822.
-					SendMessage(fieldComputer, 55822, "");
+					// An empty outbox is reported with the same message as a successful upload,
+					// WM_UPLOAD_COMPLETED_TM_FCA.
+					SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_COMPLETED_TM_FCA, "");
 
 				}
 			}
@@ -1107,7 +1107,7 @@ namespace CompactFrameworkTransportManager
 					this.myMailbox.MoveInbox();
 					// The package manager and the field computer are told about new files only
 					// after MoveInbox, and only when at least one file arrived.
-					SendMessage("PackageManager", 56834, String.Empty);
+					SendMessage("PackageManager", GlobalInfo.WM_RECEIVE_INBOX_TM_PM, String.Empty);
 					SendMessage(fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
 					
 					Log.MessageLine("Downloading...Done");

@@ -94,7 +94,7 @@ namespace CompactFrameworkTransportManager
 				_aProtocol = new SellelinHTTP();
 				SellelinHTTP sellelinHTTP = (SellelinHTTP)_aProtocol;
 				if (sellelinHTTP != null) {
-					sellelinHTTP.SetBase(WirelessDNS.siteList[2].address);
+					sellelinHTTP.SetBase(WirelessDNS.siteList[(int)WirelessDNS.siteIndex.WIRELESS_FILE_TRANSFER].address);
 				}
 			}
 			return _aProtocol;
@@ -131,7 +131,7 @@ namespace CompactFrameworkTransportManager
 				try {
 					// Files larger than 20,000,000 bytes are never sent; they are deleted and
 					// recorded as failed.
-					if(files[i].Length > 20000000) //20MB in bytes
+					if(files[i].Length > GlobalInfo.FILE_SIZE_LIMIT) //20MB in bytes
 					{
 						Log.MessageLine("Error: Exceeds Size Limit - " + files[i].Name);
 						DeleteOnFailure(files[i],"Exceeds Size Limit");
@@ -148,7 +148,7 @@ namespace CompactFrameworkTransportManager
 					// deletes the file so it is not resent forever.
 					try
 					{				
-						if(files[i].Length > 20000000) //20MB in bytes
+						if(files[i].Length > GlobalInfo.FILE_SIZE_LIMIT) //20MB in bytes
 						{
 							Log.MessageLine("Error: Exceeds Size Limit - " + files[i].Name);
 							DeleteOnFailure(files[i],"Exceeds Size Limit");

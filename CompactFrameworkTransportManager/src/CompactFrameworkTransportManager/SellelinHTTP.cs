@@ -22,9 +22,9 @@ namespace CompactFrameworkTransportManager
 		/// </summary>
 		public SellelinHTTP()
 		{
-            // Starts from the third entry of WirelessDNS.siteList. SetBase can replace it later,
-            // once a probe succeeds.
-            _aBase = WirelessDNS.siteList[2].address;	
+            // Starts from the file transfer site of WirelessDNS.siteList. SetBase can replace it
+            // later, once a probe succeeds.
+            _aBase = WirelessDNS.siteList[(int)WirelessDNS.siteIndex.WIRELESS_FILE_TRANSFER].address;	
 		}
 		#endregion
 

@@ -95,7 +95,7 @@ namespace GalviVia
         
         public static int GetPlatformID()
         {
-            for (int iTest = 0; iTest < 3; iTest++)
+            for (int iTest = 0; iTest < (int)PLATFORMID.NONE; iTest++)
             {
                 if (File.Exists(PlatformDir[iTest] + "\\" + PlatformProcess[iTest]))
                 {
