@@ -72,7 +72,7 @@ public class MessageTests : TmTest
 			Assert.Equal("AAAA DA04 DA0B DA05", fieldComputer.ReceiveAll());
 
 			Device.StopServer();
-			Click("button1");
+			Click("btnClear");
 			FieldComputerSends(44298, "", "Registration Complete");
 			Assert.Contains("RegID:  DevID: ", Display);
 			Assert.Contains("DA1B", fieldComputer.ReceiveAll());
@@ -130,7 +130,7 @@ public class MessageTests : TmTest
 	public void ClearEmptiesTheDisplayAndCloseDisconnectsAndStoresTheSettings()
 	{
 		Click("btnCheckLocalOutbox");
-		Click("button1");
+		Click("btnClear");
 		Assert.Equal("", Display);
 
 		string settings = Device.At("D:/Viper/Wireless/settings.xml");

@@ -67,7 +67,7 @@ public class ServerJobTests : TmTest
 
 		// A restarted server no longer knows the session: the failed listing is no empty one.
 		Device.StartServer();
-		Click("button1");
+		Click("btnClear");
 		Click("btnCheckServerOutbox");
 		Assert.DoesNotContain("No files on server", Display);
 	}

@@ -303,17 +303,17 @@ namespace CompactFrameworkPackageManager
             switch (incomingMessage.MessageNumber)
             {
                 case (uint)PMMsgType.WM_NEW_JOB_FILES_FCA_PM:
-                    addDsiplayText("Message Rcvd: WM_NEW_JOB_FILES_FCA_PM");
+                    addDisplayText("Message Rcvd: WM_NEW_JOB_FILES_FCA_PM");
                     break;
 
                 case (uint)PMMsgType.WM_TEST_FCA_ALL:
                     string s = String.Format("Received Message {0}: {1}", incomingMessage.MessageNumber, incomingMessage.Message);
-                    addDsiplayText(s);
+                    addDisplayText(s);
                     LoggingFacilities.Log.MessageLine(s);
                     break;
 
                 case (uint)PMMsgType.WM_RECEIVED_FCA_TM:
-                    addDsiplayText("Received Message Received");
+                    addDisplayText("Received Message Received");
 
                     //check inbox for new job files
                     try
@@ -353,15 +353,15 @@ namespace CompactFrameworkPackageManager
                     break;
 
                 case (uint)PMMsgType.WM_VPN_DISCONNECTED_TM_FCA:
-                    addDsiplayText("Message Rcvd: WM_VPN_DISCONNECTED_TM_FCA");
+                    addDisplayText("Message Rcvd: WM_VPN_DISCONNECTED_TM_FCA");
                     break;
 
                 case (uint)PMMsgType.WM_STATUS_ALLOTHERS_READY_FCA:
-                    addDsiplayText("Status Message Received");
+                    addDisplayText("Status Message Received");
 
                     break;
                 case (uint)PMMsgType.WM_STATUS_SHUTDOWN_FCA_ALL:
-                    addDsiplayText("Message Rcvd: WM_STATUS_SHUTDOWN_FCA_ALL");
+                    addDisplayText("Message Rcvd: WM_STATUS_SHUTDOWN_FCA_ALL");
                     //close the Form
                     Close();
                     break;
@@ -444,7 +444,7 @@ namespace CompactFrameworkPackageManager
 
                 //send the message
                 lRtn = theOutgoingQueue.Send(theOutgoingMsg, 0);
-                addDsiplayText("SendMessage ReadWriteResult: " + lRtn.ToString());
+                addDisplayText("SendMessage ReadWriteResult: " + lRtn.ToString());
             }
             catch(Exception ex)
             {
@@ -518,7 +518,7 @@ namespace CompactFrameworkPackageManager
             }
             catch(Exception exzip)
             {
-                addDsiplayText("Zip Utility Exception: See Log");
+                addDisplayText("Zip Utility Exception: See Log");
                 LoggingFacilities.Log.LogException("run_packagecodec(string sOptions)", exzip);
                 if (redirectFile != null)
                     GlobalInfo.RedirectStandardOutputInvk(redirectFile);
@@ -567,7 +567,7 @@ namespace CompactFrameworkPackageManager
             {
                 //SUCCESS! 
                 //ok to move sourcefile from inbox
-                addDsiplayText("Receive Done: Delete " + newJob.inputfilename + " from inbox");
+                addDisplayText("Receive Done: Delete " + newJob.inputfilename + " from inbox");
                 // The inbox file is deleted only after a successful extraction, so failed packages
                 // stay in the inbox. The manifest that came out with the payload is removed from
                 // the destination.
@@ -577,7 +577,7 @@ namespace CompactFrameworkPackageManager
             }
             else
             {
-                addDsiplayText("Unzip Failed:");
+                addDisplayText("Unzip Failed:");
                 thereturn =  false;
             }   
 
@@ -664,7 +664,7 @@ namespace CompactFrameworkPackageManager
             switch (newJob.jobtype)
             {
                 case SFJobType.INSTALL:
-                    addDsiplayText("Running Install Job");
+                    addDisplayText("Running Install Job");
                     if (!UnzipPayload(newJob))
                         break;
                     LoggingFacilities.Log.MessageLine("Sending Message: WM_STATUS_INSTALLPACKAGEREADY_PM_FCA");
@@ -672,7 +672,7 @@ namespace CompactFrameworkPackageManager
                     break;
 
                 case SFJobType.VRA:
-                    addDsiplayText("New VRA Job Downloaded");
+                    addDisplayText("New VRA Job Downloaded");
                     if (!UnzipPayload(newJob))
                         break;
                     LoggingFacilities.Log.MessageLine("Sending Message: WM_STATUS_VRAPACKAGEREADY_PM_FCA. Shape File Name: {0}", newJob.outputname);
@@ -693,7 +693,7 @@ namespace CompactFrameworkPackageManager
             SendMessage(fieldComputer, (uint)PMMsgType.WM_TEST_FCA_ALL, "Test Custom Message");
         }
 
-        private void addDsiplayText( string displayString)
+        private void addDisplayText( string displayString)
         {
             LoggingFacilities.Log.MessageLine(displayString);
             txtDisplay.Text += displayString;

@@ -60,7 +60,7 @@ namespace CompactFrameworkTransportManager
 		private System.Windows.Forms.Button btnIsRegistered;
 		private System.Windows.Forms.Timer readQueTimer;
 		private System.Windows.Forms.Timer pollTelteToServerTimer;
-		private Button button1;
+		private Button btnClear;
 		private Button btnVPNFailed;
 		private Button btnUploadFailed;
 		private Button btnDownloadFailed;
@@ -175,7 +175,7 @@ namespace CompactFrameworkTransportManager
 			this.btnIsRegistered = new System.Windows.Forms.Button();
 			this.readQueTimer = new System.Windows.Forms.Timer();
 			this.pollTelteToServerTimer = new System.Windows.Forms.Timer();
-			this.button1 = new System.Windows.Forms.Button();
+			this.btnClear = new System.Windows.Forms.Button();
 			this.btnVPNFailed = new System.Windows.Forms.Button();
 			this.btnUploadFailed = new System.Windows.Forms.Button();
 			this.btnDownloadFailed = new System.Windows.Forms.Button();
@@ -334,14 +334,14 @@ namespace CompactFrameworkTransportManager
 			this.pollTelteToServerTimer.Interval = 300000;
 			this.pollTelteToServerTimer.Tick += new System.EventHandler(this.pollTelteToServerTimer_Tick);
 			// 
-			// button1
+			// btnClear
 			// 
-			this.button1.Location = new System.Drawing.Point(457, 272);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(67, 47);
-			this.button1.TabIndex = 12;
-			this.button1.Text = "Clear";
-			this.button1.Click += new System.EventHandler(this.button1_Click);
+			this.btnClear.Location = new System.Drawing.Point(457, 272);
+			this.btnClear.Name = "btnClear";
+			this.btnClear.Size = new System.Drawing.Size(67, 47);
+			this.btnClear.TabIndex = 12;
+			this.btnClear.Text = "Clear";
+			this.btnClear.Click += new System.EventHandler(this.btnClear_Click);
 			// 
 			// btnVPNFailed
 			// 
@@ -351,7 +351,7 @@ namespace CompactFrameworkTransportManager
 			this.btnVPNFailed.Size = new System.Drawing.Size(85, 20);
 			this.btnVPNFailed.TabIndex = 14;
 			this.btnVPNFailed.Text = "VPN Failed";
-			this.btnVPNFailed.Click += new System.EventHandler(this.button2_Click);
+			this.btnVPNFailed.Click += new System.EventHandler(this.btnVPNFailed_Click);
 			// 
 			// btnUploadFailed
 			// 
@@ -361,7 +361,7 @@ namespace CompactFrameworkTransportManager
 			this.btnUploadFailed.Size = new System.Drawing.Size(85, 20);
 			this.btnUploadFailed.TabIndex = 15;
 			this.btnUploadFailed.Text = "Upload Failed";
-			this.btnUploadFailed.Click += new System.EventHandler(this.button3_Click);
+			this.btnUploadFailed.Click += new System.EventHandler(this.btnUploadFailed_Click);
 			// 
 			// btnDownloadFailed
 			// 
@@ -371,7 +371,7 @@ namespace CompactFrameworkTransportManager
 			this.btnDownloadFailed.Size = new System.Drawing.Size(87, 20);
 			this.btnDownloadFailed.TabIndex = 16;
 			this.btnDownloadFailed.Text = "Download Failed";
-			this.btnDownloadFailed.Click += new System.EventHandler(this.button4_Click);
+			this.btnDownloadFailed.Click += new System.EventHandler(this.btnDownloadFailed_Click);
 			// 
 			// Form1
 			// 
@@ -383,7 +383,7 @@ namespace CompactFrameworkTransportManager
 			this.Controls.Add(this.btnDownloadFailed);
 			this.Controls.Add(this.btnUploadFailed);
 			this.Controls.Add(this.btnVPNFailed);
-			this.Controls.Add(this.button1);
+			this.Controls.Add(this.btnClear);
 			this.Controls.Add(this.btnIsRegistered);
 			this.Controls.Add(this.btnRegister);
 			this.Controls.Add(this.btnProcessQueueMsg);
@@ -441,18 +441,18 @@ namespace CompactFrameworkTransportManager
 		void CreateQueues()
 		{
 			//create incoming P2P queue
-			bool esit = false;
+			bool createdNew = false;
 			// This is the only queue this process reads. The two queues created after it are
 			// write-only and are used by SendMessage. Each queue holds up to 10 messages of up to
 			// 1024 bytes.
-			_incomingMessageQueue = new P2PMessageQueue(true, GlobalInfo.TM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out esit);
+			_incomingMessageQueue = new P2PMessageQueue(true, GlobalInfo.TM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out createdNew);
 			_incomingMessageQueue.DataOnQueueChanged += new EventHandler(IncomingMessageQueue_DataOnQueueChanged);
 
 			//create outgoing queue for createing a P2P session with FieldComputer
-			_tmToFieldComputerQue = new P2PMessageQueue(false, GlobalInfo.FC_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out esit);
+			_tmToFieldComputerQue = new P2PMessageQueue(false, GlobalInfo.FC_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out createdNew);
 
 			//create outgoing queue for createing a P2P session with PackageManager
-			_tmToPackageManagerQue = new P2PMessageQueue(false, GlobalInfo.PM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out esit);
+			_tmToPackageManagerQue = new P2PMessageQueue(false, GlobalInfo.PM_READQUE_NAME, GlobalInfo.MAX_QUE_BUFFER_SIZE, GlobalInfo.MAX_QUE_MSGS, out createdNew);
 		}
 
 		private void IncomingMessageQueue_DataOnQueueChanged(object sender, EventArgs e)
@@ -1177,7 +1177,7 @@ namespace CompactFrameworkTransportManager
 			btnVPNFailed.Enabled = false;
 			btnUploadFailed.Enabled = false;
 			btnDownloadFailed.Enabled = false;
-			button1.Enabled = false;
+			btnClear.Enabled = false;
 		}
 
 		public void EnableButtons()
@@ -1197,7 +1197,7 @@ namespace CompactFrameworkTransportManager
 			btnVPNFailed.Enabled = true;
 			btnUploadFailed.Enabled = true;
 			btnDownloadFailed.Enabled = true;
-			button1.Enabled = true;
+			btnClear.Enabled = true;
 		}
 
 		/// <summary>
@@ -1274,7 +1274,7 @@ namespace CompactFrameworkTransportManager
 				txtDisplay.Text = "";
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void btnClear_Click(object sender, System.EventArgs e)
 		{
 			txtDisplay.Text = "";
 		}
@@ -1292,19 +1292,19 @@ namespace CompactFrameworkTransportManager
 
 		}
 
-		private void button2_Click(object sender, EventArgs e)
+		private void btnVPNFailed_Click(object sender, EventArgs e)
 		{
 			Log.MessageLine("Sending Message: WM_VPN_FAIL_TO_CONNECT_TM_FCA");
 			SendMessage(fieldComputer, GlobalInfo.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
 		}
 
-		private void button3_Click(object sender, EventArgs e)
+		private void btnUploadFailed_Click(object sender, EventArgs e)
 		{
 			Log.MessageLine("Sending Message: WM_UPLOAD_FAILED_TM_FCA");
 			SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 		}
 
-		private void button4_Click(object sender, EventArgs e)
+		private void btnDownloadFailed_Click(object sender, EventArgs e)
 		{
 			Log.MessageLine("Sending Message: WM_DOWNLOAD_FAILED_TM_FCA");
 			SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");

@@ -237,9 +237,9 @@ namespace CompactFrameworkTransportManager
 		{
 			int i = 0;
 			string[] returnvalue = new string[serverFiles.Length];
-			foreach(SellelinFile zF in serverFiles) 
+			foreach(SellelinFile serverFile in serverFiles) 
 			{
-				returnvalue[i] = zF.Name();
+				returnvalue[i] = serverFile.Name();
 				i++;
 			}
 			return returnvalue;

@@ -103,7 +103,7 @@ namespace CompactFrameworkTransportManager
 		/// Returns false once any file has been discarded for size or failure, and true otherwise.
 		/// </summary>
 		public bool Upload()
-		{	bool hadError = true;
+		{	bool allUploaded = true;
 			string aDirectoryName = _aUploadDirectoryName;
 			string aDirectoryPath = _aUploadDirectoryPath;
 			
@@ -135,7 +135,7 @@ namespace CompactFrameworkTransportManager
 					{
 						Log.MessageLine("Error: Exceeds Size Limit - " + files[i].Name);
 						DeleteOnFailure(files[i],"Exceeds Size Limit");
-						hadError = false;
+						allUploaded = false;
 					}
 					else
 					{
@@ -152,7 +152,7 @@ namespace CompactFrameworkTransportManager
 						{
 							Log.MessageLine("Error: Exceeds Size Limit - " + files[i].Name);
 							DeleteOnFailure(files[i],"Exceeds Size Limit");
-							hadError = false;
+							allUploaded = false;
 						}
 						else
 						{
@@ -164,11 +164,11 @@ namespace CompactFrameworkTransportManager
 					} catch {
 						Log.MessageLine("Error: System Upload Timeout - " + files[i].Name + " complete");
 						DeleteOnFailure(files[i],"System Upload Timeout");
-						hadError = false;
+						allUploaded = false;
 					}
 				}
 			}
-			return (hadError);
+			return (allUploaded);
 		}
 		
 		public void UploadFile(string aDirectoryName, string aFileName) {

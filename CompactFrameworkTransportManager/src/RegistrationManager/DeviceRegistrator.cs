@@ -88,20 +88,20 @@ namespace RegistrationManager
         public RegDevPair GetRegistrationIdThrows(string deviceId) {
             Debug(String.Format("GetRegistrationId(deviceId='{0}')", deviceId));
             WebResponse webResponse = null;
-            StreamReader steamReader = null;
+            StreamReader streamReader = null;
             string s = null;
             try {
                 string url = Base + "/getregistration.aspx?dv=" + deviceId;
                 WebRequest webRequest = WebRequest.Create(url);
                 webResponse = webRequest.GetResponse();
-                steamReader = new StreamReader(webResponse.GetResponseStream());
-                s = steamReader.ReadToEnd();
+                streamReader = new StreamReader(webResponse.GetResponseStream());
+                s = streamReader.ReadToEnd();
             }
             catch (Exception e) {
                 Catch_Exception(e);
             }
             finally {
-                if (null != steamReader) steamReader.Close();
+                if (null != streamReader) streamReader.Close();
                 if (null != webResponse) webResponse.Close();
             }
 
@@ -127,7 +127,7 @@ namespace RegistrationManager
         protected void Catch_Exception(Exception inEx)
         {
             WebResponse webResponse = null;
-            StreamReader steamReader = null;
+            StreamReader streamReader = null;
 
             WebException ex = inEx as WebException;
             
@@ -137,8 +137,8 @@ namespace RegistrationManager
             }
             try {
                 webResponse = ex.Response;
-                steamReader = new StreamReader(webResponse.GetResponseStream());
-                string response = steamReader.ReadToEnd();
+                streamReader = new StreamReader(webResponse.GetResponseStream());
+                string response = streamReader.ReadToEnd();
                 throw new Exception(response);
             }
             catch (Exception e) {
@@ -146,7 +146,7 @@ namespace RegistrationManager
             }
             finally {
                 if (null != webResponse) webResponse.Close();
-                if (null != steamReader) steamReader.Close();
+                if (null != streamReader) streamReader.Close();
             }
         }
 
