@@ -151,7 +151,7 @@ namespace CompactFrameworkTransportManager
 
             if (!File.Exists(exeFilename))
             {
-                LoggingFacilities.Log.MessageLine("ERROR: \\WINDOWS\\Ping.exe Not Found", new object[0]);
+                LoggingFacilities.Log.MessageLine("ERROR: \\WINDOWS\\Ping.exe Not Found");
                 return false;
             }
 
@@ -188,7 +188,7 @@ namespace CompactFrameworkTransportManager
 
                 if (!File.Exists(stdOutFilename))
                 {
-                    LoggingFacilities.Log.MessageLine("ERROR: 'newStdOut' Not Found", new object[0]);
+                    LoggingFacilities.Log.MessageLine("ERROR: 'newStdOut' Not Found");
                     return false;
                 }
 
@@ -207,7 +207,7 @@ namespace CompactFrameworkTransportManager
                         strLine = strLine.Substring(index + errorLine.Length).Trim();
                         for (int i = 0; i < strLine.Length; i++)
                         {
-                            char tempChar = Convert.ToChar(strLine[i]);
+                            char tempChar = strLine[i];
                             if (tempChar >= 48 && tempChar <= 57)
                             {
                                 numLine = numLine + strLine[i];

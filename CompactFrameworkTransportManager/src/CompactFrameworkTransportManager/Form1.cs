@@ -742,8 +742,6 @@ namespace CompactFrameworkTransportManager
 		{
 			Log.MessageLine("Entered GetRegistration()");
 
-			int index = GlobalInfo.GetPlatformID();
-
 			// The stored IDs and VPN credentials are cleared and saved before the server is
 			// contacted. If registration then fails or the VPN is down, the device stays
 			// unregistered and does not keep the old IDs.

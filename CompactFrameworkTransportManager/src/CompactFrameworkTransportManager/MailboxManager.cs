@@ -217,13 +217,13 @@ namespace CompactFrameworkTransportManager
 					{
 						// Copy with overwrite and then delete, so an existing target is replaced
 						// and the source is removed only after the copy succeeds.
-						File.Copy(finfo.FullName,"\\Storage Card\\ePro\\File Transfer\\Wireless\\" + finfo.Name.ToString(),true);
+						File.Copy(finfo.FullName,"\\Storage Card\\ePro\\File Transfer\\Wireless\\" + finfo.Name,true);
 						File.Delete(finfo.FullName);
 					}
 				}
 				else if (platformID == 3) 
 				{
-					File.Copy(finfo.FullName,"C:\\ePro\\WorkOrders\\rxMaps\\" + finfo.Name.ToString(),true);
+					File.Copy(finfo.FullName,"C:\\ePro\\WorkOrders\\rxMaps\\" + finfo.Name,true);
 					File.Delete(finfo.FullName);
 				}
 			}

@@ -39,7 +39,7 @@ namespace MessageQueueCustomMessage
         public void DeSerialize()
         {
             MessageNumber = BitConverter.ToUInt32(base.MessageBytes, 0);
-            Message = Message = UTF8Encoding.ASCII.GetString(base.MessageBytes, 4, 1020).TrimEnd('\0');
+            Message = UTF8Encoding.ASCII.GetString(base.MessageBytes, 4, 1020).TrimEnd('\0');
         }
 
         public void Serialize()

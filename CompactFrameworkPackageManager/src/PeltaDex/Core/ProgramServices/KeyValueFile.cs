@@ -166,11 +166,9 @@ namespace PeltaDex.Core.ProgramServices
         {
             string returnString = null;
 
-            string SeekKeyString =  keyString; 
-
-            if (data.ContainsKey(SeekKeyString))
+            if (data.ContainsKey(keyString))
             {
-                returnString = (string)data[SeekKeyString];
+                returnString = (string)data[keyString];
             }
 
             if ((returnString == null) && (defaultString != null))
@@ -193,7 +191,7 @@ namespace PeltaDex.Core.ProgramServices
             valueString = GetString(keyString, defaultValue.ToString());
             try
             {
-                value = (int) Convert.ToInt32(valueString.Trim());
+                value = Convert.ToInt32(valueString.Trim());
             }
             catch
             {
@@ -277,17 +275,15 @@ namespace PeltaDex.Core.ProgramServices
         /// </summary>
         protected virtual bool Set(string keyString, object valueItem)
         {
-            string keyStrng = keyString;
-
-            if (data.ContainsKey(keyStrng))
+            if (data.ContainsKey(keyString))
             {
                 // set the value
-                data[keyStrng] = valueItem.ToString();
+                data[keyString] = valueItem.ToString();
             }
             else
             {
                 // insert 
-                data.Add(keyStrng, valueItem.ToString());
+                data.Add(keyString, valueItem.ToString());
             }
 
             return true;
