@@ -332,7 +332,7 @@ namespace CompactFrameworkPackageManager
                         {
                             newJob = CheckPayload(f);
                             // Only None counts as a failure here. An unzip failure inside
-                            // DeployPayload still ends in a "ready" message.
+                            // DeployPayload only holds back the "ready" message.
                             if (newJob.jobtype != SFJobType.None)
                             {
                                 DeployPayload(newJob);
